@@ -90,7 +90,7 @@ namespace FileSearch
         // c:\foo\bar\baz.txt -> Path["foo","bar"]
         public static Path ParseFilesystem(string pathStr, bool removeLastEntry)
         {
-            char[] delimiter = { '\\' };
+            char[] delimiter = { '\\', '/' };
             string[] names = pathStr.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
             if (removeLastEntry) {
                 string[] _names = new string[names.Length-1];
@@ -103,7 +103,7 @@ namespace FileSearch
         // PURPOSE: same as above but also returns the last entry (usually the filename)
         public static Path ParseFilesystem(string pathStr, out string lastElement)
         {
-            char[] delimiter = { '\\' };
+            char[] delimiter = { '\\', '/' };
             string[] names = pathStr.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
             int len = names.Length;
             if (len < 1)
@@ -645,7 +645,7 @@ namespace FileSearch
             dirs = new string[drives.Count];
             foreach (string drv in drives) {
                 string name = drv;
-                dirs[i++] = name + "\\";
+                dirs[i++] = name.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             }
             monitor.SetDirsToWatch(dirs);
         }
@@ -682,7 +682,7 @@ namespace FileSearch
             LoadDriveList(refreshDriveList);
             StringCollection dirs = new StringCollection();
             foreach (string name in drives)
-                dirs.Add(name + "\\");
+                dirs.Add(name.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar);
             scanner.Scan(dirs);
             OnNotifyIndexProgress("", indexer.EntryCount, true);
         }
@@ -881,7 +881,7 @@ namespace FileSearch
             // first parse the root dir ("c:\foo\bar\...") and add every directory name in this string to our tree ("c:", "foo", "bar", ...)
             EntryInfo[] infos = null;
             // notify some events to the indexer for processing
-            char[] delimiter = { '\\' };
+            char[] delimiter = { '\\', '/' };
             // Adds every part of the root dir as a chain of dir nodes under the root, each under
             // the one before. For "c:\" this adds "c:" at the root level. Since Add replaces a
             // same-named node, this resets any subtree already under that name.
