@@ -30,6 +30,7 @@ namespace FileSearch
             engine.NotifyIndexProgress += new SearchEngine.IndexProgressHandler(HandleIndexProgress);
             engine.NotifySearchProgress += new EntryIndexer.SearchProgressHandler(HandleSearchProgress);
             engine.NotifyLoadDone += new SearchEngine.LoadDoneHandler(HandleLoadDone);
+            engine.NotifySaveDone += new SearchEngine.SaveDoneHandler(HandleSaveDone);
 
             Text = "FileSearch";
             ClientSize = new System.Drawing.Size(640, 480);
@@ -50,6 +51,16 @@ namespace FileSearch
             Controls.Add(searchPanel);
             Controls.Add(statusBar);
             AcceptButton = searchButton;
+            Menu = new MainMenu(new MenuItem[] {
+                new MenuItem("&File", new MenuItem[] {
+                    new MenuItem("&Load index...", new EventHandler(HandleLoadIndexClick)),
+                    new MenuItem("&Save index...", new EventHandler(HandleSaveIndexClick)),
+                    new MenuItem("E&xit", delegate { Close(); }) }),
+                new MenuItem("&Index", new MenuItem[] {
+                    new MenuItem("&Reindex", delegate { engine.ReindexAsync(false); }),
+                    new MenuItem("Refresh &drives and reindex", delegate { engine.ReindexAsync(true); }),
+                    new MenuItem("&Update drive list", new EventHandler(HandleUpdateDriveListClick)),
+                    new MenuItem("&Clear index", new EventHandler(HandleClearIndexClick)) }) });
 
             Load += new EventHandler(HandleLoad);
             FormClosing += new FormClosingEventHandler(HandleClosing);
@@ -86,6 +97,33 @@ namespace FileSearch
             engine.SearchAsync();
         }
 
+        //handle menu commands
+        private void HandleLoadIndexClick(object sender, EventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog();
+            if (dialog.ShowDialog(this) == DialogResult.OK)
+                engine.LoadIndexAsync(dialog.FileName);
+        }
+
+        private void HandleSaveIndexClick(object sender, EventArgs e)
+        {
+            SaveFileDialog dialog = new SaveFileDialog();
+            if (dialog.ShowDialog(this) == DialogResult.OK)
+                engine.SaveIndexAsync(dialog.FileName);
+        }
+
+        private void HandleUpdateDriveListClick(object sender, EventArgs e)
+        {
+            engine.UpdateDriveList();
+            statusBar.Text = "Drive list saved";
+        }
+
+        private void HandleClearIndexClick(object sender, EventArgs e)
+        {
+            engine.ClearIndex();
+            resultList.Items.Clear();
+        }
+
         //handle engine events (on worker threads)
         private void HandleLoadDone(bool wasError)
         {
@@ -95,6 +133,11 @@ namespace FileSearch
             }
             Post(delegate { statusBar.Text = "No index could be loaded, reindexing"; });
             engine.ReindexAsync(false);
+        }
+
+        private void HandleSaveDone()
+        {
+            Post(delegate { statusBar.Text = "Index saved"; });
         }
 
         private void HandleIndexProgress(string rootDir, int entriesCount, bool done)

@@ -106,9 +106,27 @@ namespace FileSearch.Tests
             engine.Reindex();
             string indexFile = System.IO.Path.Combine(dir, "index.dat");
             engine.SaveIndexSync(indexFile);
+            // the menu's save: on its own thread, then NotifySaveDone
+            string savedFile = System.IO.Path.Combine(dir, "saved.dat");
+            ManualResetEvent saved = new ManualResetEvent(false);
+            engine.NotifySaveDone += delegate { saved.Set(); };
+            engine.SaveIndexAsync(savedFile);
+            Assert.True(saved.WaitOne(10000));
+            Assert.Equal(File.ReadAllBytes(indexFile), File.ReadAllBytes(savedFile));
             SearchEngine loaded = NewEngine();
             Assert.False(LoadReportsError(loaded, indexFile));
             Assert.Equal(Search(engine, "."), Search(loaded, "."));
+        }
+
+        [Fact]
+        public void ClearedIndexFindsNothingUntilReindex()
+        {
+            SearchEngine engine = NewEngine();
+            engine.Reindex();
+            engine.ClearIndex();
+            Assert.Empty(Search(engine, "."));
+            engine.Reindex();
+            Assert.Equal(new string[] { Indexed("sub/deep/c.log") }, Search(engine, @"\.log$"));
         }
 
         [Fact]
