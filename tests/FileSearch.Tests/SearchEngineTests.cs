@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Collections.Specialized;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -92,7 +93,7 @@ namespace FileSearch.Tests
             string[] found = null;
             for (int i = 0; i < 100; ++i) {
                 found = Search(engine, @"^new|^a\.txt$");
-                if (found.Length == expected.Length && Array.TrueForAll(expected, name => Array.IndexOf(found, name) >= 0))
+                if (found.SequenceEqual(expected))
                     break;
                 Thread.Sleep(100);
             }
