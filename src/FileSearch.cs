@@ -708,10 +708,12 @@ namespace FileSearch
         /// Performs a search on the index with the settings set in SetSearchOptions()
         /// </summary>
         public void Search() {
-            // Clearing the shared list while an earlier search thread is still filling it would
-            // mix results. The indexer lock only orders the searches themselves.
-            searchMateches.Clear();
-            indexer.Search(searchRegex, searchMateches);
+            // The shared list is cleared under the indexer lock, so an earlier search thread
+            // still filling it finishes first.
+            lock (indexer) {
+                searchMateches.Clear();
+                indexer.Search(searchRegex, searchMateches);
+            }
         }
 
         /// <summary>

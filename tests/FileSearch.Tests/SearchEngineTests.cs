@@ -77,8 +77,26 @@ namespace FileSearch.Tests
         {
             SearchEngine engine = NewEngine();
             engine.Reindex();
-            Assert.Equal(new string[] { Indexed("a.txt"), Indexed("sub/b.txt"), Indexed("sub/deep/c.log") },
-                         Search(engine, @"\.(txt|log)$"));
+            string[] expected = { Indexed("a.txt"), Indexed("sub/b.txt"), Indexed("sub/deep/c.log") };
+            Assert.Equal(expected, Search(engine, @"\.(txt|log)$"));
+            // a second search started while the first still fills the matches leaves them whole
+            string[] first = null;
+            bool started = false;
+            engine.NotifySearchProgress += delegate (int progress, bool done, StringCollection matches) {
+                if (!started && matches.Count > 0) {
+                    started = true;
+                    engine.SearchAsync();
+                    for (int i = 0; i < 50 && matches.Count > 0; ++i)
+                        Thread.Sleep(10);
+                }
+                if (done && first == null) {
+                    first = new string[matches.Count];
+                    matches.CopyTo(first, 0);
+                }
+            };
+            engine.Search();
+            Array.Sort(first, StringComparer.Ordinal);
+            Assert.Equal(expected, first);
         }
 
         [Fact]
