@@ -298,6 +298,18 @@ namespace FileSearch
                 children.Remove(name);
             }
         }
+        /// <summary>
+        /// Adds a node with its children to the tree, replacing a child with the same name
+        /// </summary>
+        /// <param name="node">The node, already removed from its old parent</param>
+        public void Add(EntryNode node)
+        {
+            lock (this)
+            {
+                node.parent = this;
+                children[node.info.Name] = node;
+            }
+        }
         public EntryNode Get(string name)
         {
             EntryNode node;
@@ -425,6 +437,37 @@ namespace FileSearch
                     // but are still counted.
                     --entryCount;
                 }
+                return true;
+            }
+        }
+        /// <summary>
+        /// Moves {oldName} in {oldPath} with its children to {newName} in {newPath}
+        /// </summary>
+        /// <returns>True if the entry and both paths are present, otherwise false</returns>
+        public bool Move(Path oldPath, string oldName, Path newPath, string newName)
+        {
+            lock (this)
+            {
+                EntryNode oldParent = rootNode;
+                foreach (string _name in oldPath) {
+                    if (oldParent.Contains(_name))
+                        oldParent = oldParent.Get(_name);
+                    else
+                        return false;
+                }
+                EntryNode newParent = rootNode;
+                foreach (string _name in newPath) {
+                    if (newParent.Contains(_name))
+                        newParent = newParent.Get(_name);
+                    else
+                        return false;
+                }
+                EntryNode node = oldParent.Get(oldName);
+                if (node == null)
+                    return false;
+                oldParent.Remove(oldName);
+                node.Info.Name = newName;
+                newParent.Add(node);
                 return true;
             }
         }
@@ -812,10 +855,15 @@ namespace FileSearch
         }
 
         public void HandleEntryRename(string newName, string oldName) {
-            // A rename is a remove then an add. Because the add runs again, a renamed directory
-            // comes back without its indexed contents.
-            HandleEntryRemoval(oldName);
-            HandleEntryCreation(newName);
+            // A rename moves the indexed node with its contents. An entry that is not indexed
+            // under both paths is removed and added instead.
+            string oldLastElement, newLastElement;
+            Path oldPath = Path.ParseFilesystem(oldName, out oldLastElement);
+            Path newPath = Path.ParseFilesystem(newName, out newLastElement);
+            if (!indexer.Move(oldPath, oldLastElement, newPath, newLastElement)) {
+                HandleEntryRemoval(oldName);
+                HandleEntryCreation(newName);
+            }
         }
         
         public void ClearIndex(){

@@ -107,10 +107,11 @@ namespace FileSearch.Tests
             File.WriteAllText(System.IO.Path.Combine(root, "sub", "new.txt"), "");
             Directory.CreateDirectory(System.IO.Path.Combine(root, "newdir"));
             File.Delete(System.IO.Path.Combine(root, "a.txt"));
-            string[] expected = { Indexed("newdir"), Indexed("sub/new.txt") };
+            Directory.Move(System.IO.Path.Combine(root, "sub", "deep"), System.IO.Path.Combine(root, "sub", "moved"));
+            string[] expected = { Indexed("newdir"), Indexed("sub/moved/c.log"), Indexed("sub/new.txt") };
             string[] found = null;
             for (int i = 0; i < 100; ++i) {
-                found = Search(engine, @"^new|^a\.txt$");
+                found = Search(engine, @"^new|^a\.txt$|\.log$");
                 if (found.SequenceEqual(expected))
                     break;
                 Thread.Sleep(100);
