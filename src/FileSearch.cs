@@ -523,13 +523,14 @@ namespace FileSearch
             {
                 // FileMode.Create truncates an existing file. If writing throws partway, the file
                 // is left cut short.
-                Stream stream = File.Open(fileName, FileMode.Create);
-                BinaryWriter writer = new BinaryWriter(stream);
-                // The count comes first so LoadFromFile can restore it before reading the tree.
-                writer.Write(entryCount);
-                rootNode.WriteToStream(writer);
-                writer.Close();
-                stream.Close();
+                using (Stream stream = File.Open(fileName, FileMode.Create)) {
+                    BinaryWriter writer = new BinaryWriter(stream);
+                    // The count comes first so LoadFromFile can read it before the tree.
+                    writer.Write(entryCount);
+                    rootNode.WriteToStream(writer);
+                    writer.Close();
+                    stream.Close();
+                }
             }
         }
         /// <summary>
@@ -540,17 +541,18 @@ namespace FileSearch
         {
             lock (this)
             {
-                Stream stream = File.Open(fileName, FileMode.Open);
-                BinaryReader reader = new BinaryReader(stream);
-                // The leading Int32 is the entry count written by SaveToFile. It is read back
-                // instead of recounting the tree.
-                entryCount = reader.ReadInt32();
-                // rootNode is replaced only after the whole tree has been read. If reading throws,
-                // the old tree stays in use but entryCount has already been overwritten. In that
-                // case the stream is also never closed here.
-                rootNode = EntryNode.ReadFromStream(reader);
-                reader.Close();
-                stream.Close();
+                using (Stream stream = File.Open(fileName, FileMode.Open)) {
+                    BinaryReader reader = new BinaryReader(stream);
+                    // The leading Int32 is the entry count written by SaveToFile. It is read back
+                    // instead of recounting the tree.
+                    int count = reader.ReadInt32();
+                    // rootNode and entryCount are replaced only after the whole tree has been read.
+                    // If reading throws, the old tree and its count stay in use.
+                    rootNode = EntryNode.ReadFromStream(reader);
+                    entryCount = count;
+                    reader.Close();
+                    stream.Close();
+                }
                 GC.Collect();
             }
         }
