@@ -935,12 +935,13 @@ namespace FileSearch
             // notify some events to the indexer for processing
             char[] delimiter = { '\\', '/' };
             // Adds every part of the root dir as a chain of dir nodes under the root, each under
-            // the one before. For "c:\" this adds "c:" at the root level. Since Add replaces a
-            // same-named node, this resets any subtree already under that name.
+            // the one before and, like the drive nodes, excluded from search. For "c:\" this adds
+            // "c:" at the root level. Since Add replaces a same-named node, this resets any
+            // subtree already under that name.
             string[] pathStrings = rootDir.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < pathStrings.Length; ++i)
             {
-                infos = new EntryInfo[1] { new EntryInfo(EntryInfo.Type.dir, pathStrings[i], false) };
+                infos = new EntryInfo[1] { new EntryInfo(EntryInfo.Type.dir, pathStrings[i], true) };
                 entryCount++;
                 string[] _pathStrings = new string[i];
                 Array.Copy(pathStrings, _pathStrings, i);
