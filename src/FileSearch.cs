@@ -448,28 +448,27 @@ namespace FileSearch
         {
             lock (this)
             {
-                EntryNode oldParent = rootNode;
-                foreach (string _name in oldPath) {
-                    if (oldParent.Contains(_name))
-                        oldParent = oldParent.Get(_name);
-                    else
-                        return false;
-                }
-                EntryNode newParent = rootNode;
-                foreach (string _name in newPath) {
-                    if (newParent.Contains(_name))
-                        newParent = newParent.Get(_name);
-                    else
-                        return false;
-                }
-                EntryNode node = oldParent.Get(oldName);
-                if (node == null)
+                EntryNode oldParent = Find(oldPath);
+                EntryNode newParent = Find(newPath);
+                EntryNode node = oldParent == null ? null : oldParent.Get(oldName);
+                if (node == null || newParent == null)
                     return false;
                 oldParent.Remove(oldName);
                 node.Info.Name = newName;
                 newParent.Add(node);
                 return true;
             }
+        }
+        // PURPOSE: returns the node at {path}, or null if a level of it is missing
+        private EntryNode Find(Path path)
+        {
+            EntryNode node = rootNode;
+            foreach (string name in path) {
+                if (!node.Contains(name))
+                    return null;
+                node = node.Get(name);
+            }
+            return node;
         }
         // recursive
         // PURPOSE: search for regex matches recursively in the tree
