@@ -596,7 +596,7 @@ namespace FileSearch
         private Thread scanThread;      //used for indexing
         private Thread searchThread;    //used for searching
         private Regex searchRegex;              //stores the search settings
-        private StringCollection searchMateches;//the match list of the individual search
+        private StringCollection searchMatches;//the match list of the individual search
 
         private FilesystemMonitor monitor;
 
@@ -613,7 +613,7 @@ namespace FileSearch
             this.config = config;
             indexer = new EntryIndexer();
             scanner = new FilesystemScanner();
-            searchMateches = new StringCollection();
+            searchMatches = new StringCollection();
             monitor = new FilesystemMonitor();
             //connect to events of the scanner
             scanner.NotifyBeginScan += new FilesystemScanner.BeginScanHandler(HandleBeginScan);
@@ -656,11 +656,11 @@ namespace FileSearch
             config.Save();
         }
         /// <summary>
-        /// With Referesh true the saved list is thrown away, so the drives are queried again and
+        /// With refresh true the saved list is thrown away, so the drives are queried again and
         /// saved to the config.
         /// </summary>
-        private void LoadDriveList(bool Referesh) {
-            if (Referesh)
+        private void LoadDriveList(bool refresh) {
+            if (refresh)
                 drives = new StringCollection();
             else {
                 drives = StringToDrives(config.drives);
@@ -755,8 +755,8 @@ namespace FileSearch
             // The shared list is cleared under the indexer lock, so an earlier search thread
             // still filling it finishes first.
             lock (indexer) {
-                searchMateches.Clear();
-                indexer.Search(searchRegex, searchMateches);
+                searchMatches.Clear();
+                indexer.Search(searchRegex, searchMatches);
             }
         }
 
