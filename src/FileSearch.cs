@@ -672,24 +672,19 @@ namespace FileSearch
                 config.drives = DrivesToString(drives);
                 config.Save();
             }
-            string[] dirs = new string[drives.Count];
-            int i = 0;
             foreach (string drv in drives) {
-                string name = drv;
-                EntryInfo info = new EntryInfo(EntryInfo.Type.drive, name, true);
+                EntryInfo info = new EntryInfo(EntryInfo.Type.drive, drv, true);
                 EntryInfo[] infos = new EntryInfo[] { info };
                 // An empty Path adds each drive node directly under the root. Drives are marked as
                 // excluded from search.
                 indexer.Add(new Path(new string[0]), infos);
-                dirs[i++] = name;
             }
-            i = 0;
+            int i = 0;
             // The watcher gets "c:\"-style roots with a trailing separator, while the tree nodes
             // keep the bare drive name.
-            dirs = new string[drives.Count];
+            string[] dirs = new string[drives.Count];
             foreach (string drv in drives) {
-                string name = drv;
-                dirs[i++] = name.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+                dirs[i++] = drv.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             }
             monitor.SetDirsToWatch(dirs);
         }
