@@ -71,7 +71,7 @@ namespace FileSearch
             get { return At(index); }
         }
 
-        public System.Collections.IEnumerator GetEnumerator()
+        public IEnumerator GetEnumerator()
         {
             return new PathEnumerator(this);
         }
@@ -635,16 +635,16 @@ namespace FileSearch
             }
             return str;
         }
-        public string DrivesToString(System.Collections.Specialized.StringCollection driveList) {
+        public string DrivesToString(StringCollection driveList) {
             string driveStr = "";
             foreach (string str in driveList)
                 driveStr = driveStr + str + ";";
             return driveStr;
         }
-        public System.Collections.Specialized.StringCollection StringToDrives(string str) {
+        public StringCollection StringToDrives(string str) {
             char[] delimiter = { ';' };
             string[] strDrives = str.Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
-            System.Collections.Specialized.StringCollection driveList = new System.Collections.Specialized.StringCollection();
+            StringCollection driveList = new StringCollection();
             foreach (string name in strDrives)
                 driveList.Add(name);
             return driveList;
