@@ -921,7 +921,6 @@ namespace FileSearch
         {
             OnNotifyBeginScan();
             StringCollection paths = new StringCollection();
-            int entryCount = 0;
             paths.Add(rootDir);
 
             // first parse the root dir ("c:\foo\bar\...") and add every directory name in this string to our tree ("c:", "foo", "bar", ...)
@@ -936,7 +935,6 @@ namespace FileSearch
             for (int i = 0; i < pathStrings.Length; ++i)
             {
                 infos = new EntryInfo[1] { new EntryInfo(EntryInfo.Type.dir, pathStrings[i], true) };
-                entryCount++;
                 string[] _pathStrings = new string[i];
                 Array.Copy(pathStrings, _pathStrings, i);
                 OnNotifyAddEntries(rootDir, new Path(_pathStrings), infos);
@@ -960,7 +958,6 @@ namespace FileSearch
                 for (int i = 0; i < len; ++i)
                 {
                     infos[i] = new EntryInfo(EntryInfo.Type.file, System.IO.Path.GetFileName(files[i]), false);
-                    entryCount++;
                 }
                 Path path = Path.ParseFilesystem(currentDir, false);
                 // Files are sent before subdirectories. The subdirectory nodes are added after
@@ -975,7 +972,6 @@ namespace FileSearch
                 {
                     pathStrings = dirs[i].Split(delimiter, StringSplitOptions.RemoveEmptyEntries);
                     infos[i] = new EntryInfo(EntryInfo.Type.dir, pathStrings[pathStrings.Length - 1], false);
-                    entryCount++;
                 }
                 path = Path.ParseFilesystem(currentDir, false);
                 OnNotifyAddEntries(rootDir, path, infos);
