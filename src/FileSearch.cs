@@ -332,7 +332,7 @@ namespace FileSearch
         public IList<EntryNode> Children {
             get { return children.Values; }
         }
-        // Name Function
+        // FUNCTION: EntryNode.FullPath
         // PURPOSE: returns the full path of this node
         // Node(root, "c:") / Node(Node("c:"), "foo") / Node(Node(Node("c:"), "foo"), "bar")
         // -> Output: c:\foo\bar
